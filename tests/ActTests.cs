@@ -96,7 +96,7 @@ public class ActTests : IDisposable {
     [Fact]
     public void PatchAppliesOnlyToTheExpectedOriginal() {
         byte[] orig = B("original game text");
-        files["p"] = Abd1(orig, 9, B("نص عربي"), (ulong)orig.Length);
+        byte[] good = files["p"] = Abd1(orig, 9, B("نص عربي"), (ulong)orig.Length);
         var e = Eng(new Act { Kind = "patch", Src = "p", Dst = "d.bin" });
         foreach (var wrong in new[] { "ORIGINAL game text", "short" }) {
             Put("d.bin", wrong);
@@ -104,11 +104,11 @@ public class ActTests : IDisposable {
             Assert.Equal(wrong, Text("d.bin"));
             Assert.False(Has("d.bin.arabic_orig"));
         }
-        var bad = (byte[])files["p"].Clone(); bad[bad.Length - 1] ^= 0xFF; files["p"] = bad;
+        var bad = (byte[])good.Clone(); bad[bad.Length - 1] ^= 0xFF; files["p"] = bad;
         Put("d.bin", "original game text");
         Assert.False(e.Install(game));
         Assert.Contains("بيانات الرقعة تالفة.", log.ToString());
-        files["p"] = Abd1(orig, 9, B("نص عربي"), (ulong)orig.Length);
+        files["p"] = good;
         Assert.True(e.Install(game));
         Assert.Equal("original نص عربي", Text("d.bin"));
         Assert.True(e.Install(game));

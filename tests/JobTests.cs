@@ -74,7 +74,7 @@ public class JobTests : IDisposable {
 
     [Fact]
     public void PackingGivesBackNamesAndBytes() {
-        Directory.CreateDirectory(Path.Combine(root, "Game", "sub"));
+        Directory.CreateDirectory(Path.Combine(game, "sub"));
         File.WriteAllText(Path.Combine(game, "sub", "نص.txt"), "عربي", Encoding.UTF8);
         var back = Lzms.Unbundle(Lzms.Unpack(Lzms.Pack(Lzms.Bundle(game + Path.DirectorySeparatorChar))));
         Assert.Equal(new[] { "Game.exe", Path.Combine("sub", "نص.txt") }, back.Select(kv => kv.Key).OrderBy(k => k, StringComparer.Ordinal));
