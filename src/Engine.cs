@@ -125,7 +125,7 @@ class Engine
             if (a.Kind == "tree")
             {
                 Load();
-                var first = files.Keys.FirstOrDefault(x => x.StartsWith(Norm(a.Src) + "\\"));
+                var first = files.Keys.FirstOrDefault(x => x.StartsWith(Norm(a.Src) + "\\", StringComparison.OrdinalIgnoreCase));
                 // Checking the first bundled file of the tree is taken as the sign that the whole
                 // tree is installed.
                 if (first != null) return File.Exists(Path.Combine(Dest(a, game), first.Substring(a.Src.Length + 1)));

@@ -76,6 +76,10 @@ public class ActTests : IDisposable {
         Assert.True(e.Remove(game));
         Assert.False(e.IsInstalled(game));
         Assert.False(Has("Mods/A") || Has("Mods/2.txt"));
+        // A source folder named in another letter case than the bundled keys is the same folder.
+        e = Eng(new Act { Kind = "tree", Src = "T", Dst = "Mods" });
+        Assert.True(e.Install(game));
+        Assert.True(e.IsInstalled(game));
     }
 
     static uint Crc(byte[] d) { return (uint)typeof(Engine).GetMethod("Crc", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { d, 0, d.Length }); }
