@@ -8,13 +8,13 @@ using System.Windows.Forms;
 static class Cli {
     public static int Run(string[] a) {
         var cfg = SetupConfig.Load();
-        string log = null, docs = null;
+        string log = null, appData = null;
         // Arguments 1 and 2 are the action and the game folder; options start at index 3 and a
         // trailing flag with no value is ignored.
-        for (int i = 3; i < a.Length - 1; i++) { if (a[i] == "--log") log = a[i + 1]; if (a[i] == "--appdata") docs = a[i + 1]; }
+        for (int i = 3; i < a.Length - 1; i++) { if (a[i] == "--log") log = a[i + 1]; if (a[i] == "--appdata") appData = a[i + 1]; }
         var sb = new StringBuilder();
         var eng = new Engine(cfg, (m, err) => sb.AppendLine((err ? "ERR " : "") + m));
-        if (docs != null) { eng.AppData = docs; eng.Docs = docs; }
+        if (appData != null) { eng.AppData = appData; eng.Docs = appData; }
         bool ok = false;
         // Any action other than "install" removes. Exceptions are logged so the log file and exit
         // code are still produced.

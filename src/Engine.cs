@@ -284,7 +284,7 @@ class Engine
             catch (Exception e) { Log("خطأ: " + e.Message, true); ok = false; }
         }
         // Notes are shown only after a fully successful install.
-        if (ok) foreach (var n2 in Config.Notes) Log(n2, false);
+        if (ok) foreach (var note in Config.Notes) Log(note, false);
         Progress(100);
         return ok;
     }
@@ -580,9 +580,9 @@ class Engine
             Log("حجم " + Path.GetFileName(target) + " مختلف عن المتوقع: نسخة اللعبة غير مطابقة.", true);
             return false;
         }
-        byte[] cur2 = File.ReadAllBytes(target);
+        byte[] old = File.ReadAllBytes(target);
         using (var sha = System.Security.Cryptography.SHA256.Create())
-            if (!sha.ComputeHash(cur2).SequenceEqual(oldHash)) { Log("ملف اللعبة لا يطابق النسخة المتوقعة (SHA-256).", true); return false; }
+            if (!sha.ComputeHash(old).SequenceEqual(oldHash)) { Log("ملف اللعبة لا يطابق النسخة المتوقعة (SHA-256).", true); return false; }
 
         int p = 80;
         // Each record is 17 bytes, so the compressed payload starts right after the records. For
@@ -599,7 +599,7 @@ class Engine
         string bak = target + ".arabic_orig";
         // The backup of the untouched source is written before the output is built. An existing
         // backup is kept, so it always stays the earliest original.
-        if (!File.Exists(bak)) { File.WriteAllBytes(bak, cur2); Log("أُنشئت نسخة احتياطية: " + Path.GetFileName(bak), false); }
+        if (!File.Exists(bak)) { File.WriteAllBytes(bak, old); Log("أُنشئت نسخة احتياطية: " + Path.GetFileName(bak), false); }
 
         var o = new MemoryStream((int)outSz);
         int poolOff = 0;
@@ -610,7 +610,7 @@ class Engine
             byte type = d[p + i * 17];
             ulong a = BitConverter.ToUInt64(d, p + i * 17 + 1);
             ulong cnt = BitConverter.ToUInt64(d, p + i * 17 + 9);
-            if (type == 1) o.Write(cur2, (int)a, (int)cnt);
+            if (type == 1) o.Write(old, (int)a, (int)cnt);
             else { o.Write(payload, poolOff, (int)cnt); poolOff += (int)cnt; }
         }
         byte[] result = o.ToArray();

@@ -130,8 +130,8 @@ class SetupForm : Form {
         foreach (var h in hits) try { if (AllMarkers(h) && eng.VariantOf(h) != null && !eng.IsInstalled(h)) return h; } catch { }
         // بحث في المجلدات: الشائع أولاً ثم الأقراص كلها
         var seeds = new List<string>();
-        string up2 = Environment.GetEnvironmentVariable("USERPROFILE");
-        if (up2 != null) foreach (var sfx in new[] { "Downloads", "Desktop", "Documents" }) seeds.Add(Path.Combine(up2, sfx));
+        string profile = Environment.GetEnvironmentVariable("USERPROFILE");
+        if (profile != null) foreach (var sfx in new[] { "Downloads", "Desktop", "Documents" }) seeds.Add(Path.Combine(profile, sfx));
         foreach (var dr in DriveInfo.GetDrives()) try { if (dr.DriveType == DriveType.Fixed && dr.IsReady) seeds.Add(dr.RootDirectory.FullName); } catch { }
         var skip = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "Windows", "$Recycle.Bin", "System Volume Information", "ProgramData", "AppData", "Recovery", "$WinREAgent", "node_modules", ".git" };
         var cands = new List<string>();
