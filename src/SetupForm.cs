@@ -180,9 +180,8 @@ class SetupForm : Form {
             try {
                 if (install) {
                     bool ok = eng.Install(root);
-                    UI(() => { Log(ok ? "تم تثبيت التعريب بنجاح! استمتع باللعبة." : "انتهت العملية مع أخطاء، راجع الرسائل أعلاه.", ok ? (Color?)Color.LightGreen : Color.Salmon); if (ok) Log("تعريب: " + cfg.Brand, Gold); });
-                } else { bool ok = eng.Remove(root)
-                    ; UI(() => Log(ok ? "تمت إزالة التعريب. اللعبة عادت كما كانت." : "انتهت العملية مع أخطاء، راجع الرسائل أعلاه.", ok ? (Color?)Color.LightGreen : Color.Salmon)); }
+                    UI(() => { Log(ok ? "تم تثبيت التعريب بنجاح! استمتع باللعبة." : "انتهت العملية مع أخطاء، راجع الرسائل أعلاه.", ok ? Color.LightGreen : Color.Salmon); if (ok) Log("تعريب: " + cfg.Brand, Gold); });
+                } else { bool ok = eng.Remove(root); UI(() => Log(ok ? "تمت إزالة التعريب. اللعبة عادت كما كانت." : "انتهت العملية مع أخطاء، راجع الرسائل أعلاه.", ok ? Color.LightGreen : Color.Salmon)); }
             } catch (Exception ex) { UI(() => Log("خطأ: " + ex.Message + "\nلم يتضرر شيء، أعد المحاولة.", Color.Salmon)); }
             // Runs after success, failure or an exception, so the buttons always come back.
             UI(() => bInstall.Enabled = bRemove.Enabled = true);
